@@ -16,7 +16,6 @@ using System.Collections;
 using DataFlowStuff;
 using Base;
 using OrientationFilter;
-using WPFChart;
 
 
 
@@ -483,7 +482,7 @@ namespace SensorBaseControl
             }
 
             io.Close();
-            config.Kill(configs);
+            configs.Kill(config);
         }
 
         private string ProcessCommandMessage(NetworkStream io, SdkConfigParams config, string message, out bool quit)

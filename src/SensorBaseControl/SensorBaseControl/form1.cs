@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Reflection;
 
-using DF.WPF;
 using DF.Trigno;
 
 namespace SensorBaseControl 

@@ -1,0 +1,35 @@
+// Stand-in for the maker's MathNet.SignalProcessing.Filter library: online lowpass filters
+// designed by NWaves.
+using NWaves.Filters.Base;
+using NWaves.Filters.Fda;
+
+namespace MathNet.SignalProcessing.Filter
+{
+    public enum ImpulseResponse
+    {
+        Finite,
+        Infinite
+    }
+
+    public class OnlineFilter
+    {
+        private readonly IOnlineFilter m_filter;
+
+        private OnlineFilter(IOnlineFilter filter)
+        {
+            m_filter = filter;
+        }
+
+        // Finite: windowed-sinc FIR (Blackman) of the given order, i.e. order + 1 taps.
+        // Infinite: Butterworth IIR of the given order.
+        public static OnlineFilter CreateLowpass(ImpulseResponse mode, double sampleRate, double cutoffRate, int order)
+        {
+            double f = cutoffRate / sampleRate;
+            if (mode == ImpulseResponse.Finite)
+            {
+                return new OnlineFilter(new FirFilter(DesignFilter.FirWinLp(order + 1, f)));
+            }
+            return new OnlineFilter(new NWaves.Filters.Butterworth.LowPassFilter(f, order));
+        }
+    }
+}

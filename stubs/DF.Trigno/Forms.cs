@@ -75,7 +75,7 @@ namespace DF.Trigno
     // the slots of each base: the paired sensor and a Pair button
     public class StatusControl : UserControl
     {
-        private const int SlotWidth = 113, SlotHeight = 81, Top = 50;   // the window's Start/Stop buttons sit above the slots
+        private const int SlotWidth = 113, SlotHeight = 81, SlotsTop = 50;   // the window's Start/Stop buttons sit above the slots
 
         public WS ws;
         private EventHandler m_pairHandler;
@@ -99,7 +99,7 @@ namespace DF.Trigno
                 for (int s = 0; s < ws.BaseCommsInstances[b].BaseSize(); s++)
                 {
                     int slot = 16 * b + s;
-                    Point corner = new Point(4 * SlotWidth * b + s % 4 * SlotWidth, Top + s / 4 * SlotHeight);
+                    Point corner = new Point(4 * SlotWidth * b + s % 4 * SlotWidth, SlotsTop + s / 4 * SlotHeight);
                     Label sensor = new Label { Name = "labelSensor" + (slot + 1), BorderStyle = BorderStyle.FixedSingle,
                         Location = corner, Size = new Size(SlotWidth - 4, SlotHeight - 4) };
                     Button pair = new Button { Name = "buttonPair" + (slot + 1), Text = "Pair", Size = new Size(48, 22),

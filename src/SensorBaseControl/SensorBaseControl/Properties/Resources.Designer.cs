@@ -9,7 +9,6 @@ namespace SensorBaseControl.Properties
     internal class Resources
     {
         private static System.Resources.ResourceManager resourceMan;
-        private static System.Globalization.CultureInfo resourceCulture;
 
         internal static System.Resources.ResourceManager ResourceManager
         {
@@ -25,47 +24,47 @@ namespace SensorBaseControl.Properties
 
         internal static System.Drawing.Bitmap stop
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("stop", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("stop"); }
         }
 
         internal static System.Drawing.Bitmap start
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("start", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("start"); }
         }
 
         internal static System.Drawing.Bitmap banner
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("banner", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("banner"); }
         }
 
         internal static System.Drawing.Bitmap config
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("config", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("config"); }
         }
 
         internal static System.Drawing.Bitmap sdk_trigger_disabled
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_trigger_disabled", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_trigger_disabled"); }
         }
 
         internal static System.Drawing.Bitmap sdk_trigger_armed
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_trigger_armed", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_trigger_armed"); }
         }
 
         internal static System.Drawing.Bitmap sdk_trigger_recv
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_trigger_recv", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_trigger_recv"); }
         }
 
         internal static System.Drawing.Bitmap sdk_datastream_on
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_datastream_on", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_datastream_on"); }
         }
 
         internal static System.Drawing.Bitmap sdk_datastream_off
         {
-            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_datastream_off", resourceCulture); }
+            get { return (System.Drawing.Bitmap)ResourceManager.GetObject("sdk_datastream_off"); }
         }
     }
 }

@@ -920,7 +920,7 @@ namespace SensorBaseControl
                 WSSettings Settings = WSSettingsManager.Get().Settings[0];
                 StringWriter writer = new StringWriter();
 
-                writer.WriteLine("Firmware: MA{0:x2}{1:x2}-BE{0:x2}{1:x2}-DS{0:x2}{1:x2}-US{0:x2}{1:x2}-DA{0:x2}{1:x2}",
+                writer.WriteLine("Firmware: MA{0:x2}{1:x2}-BE{2:x2}-DS{3:x2}-US{4:x2}-DA{5:x2}",
                     Settings.FirmwareVersion[0],
                     Settings.FirmwareVersion[1],
                     Settings.FirmwareVersion[3],

@@ -1089,6 +1089,7 @@ namespace SensorBaseControl
                     if (config.RunStatus == SdkConfigParams.Status.CONNECTED)
                     {
                         config.sendDataThread = new Thread(ServerDataProvider); config.sendDataThread.IsBackground = true;
+                        config.RunStatus = SdkConfigParams.Status.RUNNING;
                         config.sendDataThread.Start();
                     }
                     config.RunStatus = SdkConfigParams.Status.RUNNING;

@@ -117,6 +117,72 @@ namespace SensorBaseControl.Tests
         }
     }
 
+    // A client of an SDK data port: rows of float32, 16 sensors interleaved.
+    internal sealed class DataPort : IDisposable
+    {
+        private readonly TcpClient m_client = new TcpClient();
+
+        public DataPort(int port)
+        {
+            m_client.Connect(IPAddress.Loopback, port);
+            m_client.ReceiveTimeout = 10000;
+        }
+
+        public int Available
+        {
+            get { return m_client.Available; }
+        }
+
+        // the next row of the given number of floats
+        public float[] Row(int floats, bool bigEndian = false)
+        {
+            byte[] bytes = new byte[4 * floats];
+            for (int read = 0, n; read < bytes.Length; read += n)
+            {
+                n = m_client.GetStream().Read(bytes, read, bytes.Length - read);
+                if (n == 0) throw new IOException("data port closed");
+            }
+            if (bigEndian == BitConverter.IsLittleEndian)
+            {
+                for (int i = 0; i < floats; i++) Array.Reverse(bytes, 4 * i, 4);
+            }
+            return Enumerable.Range(0, floats).Select(i => BitConverter.ToSingle(bytes, 4 * i)).ToArray();
+        }
+
+        // the last whole row received so far (waits for one)
+        public float[] Latest(int floats, bool bigEndian = false)
+        {
+            float[] row = Row(floats, bigEndian);
+            while (m_client.Available >= 4 * floats) row = Row(floats, bigEndian);
+            return row;
+        }
+
+        // reads until the port is quiet for 300 ms; the number of bytes read
+        public long Drain()
+        {
+            long total = 0;
+            byte[] buffer = new byte[65536];
+            Stopwatch quiet = Stopwatch.StartNew(), waited = Stopwatch.StartNew();
+            while (quiet.ElapsedMilliseconds < 300)
+            {
+                Assert.True(waited.ElapsedMilliseconds < 5000, "the data do not stop");
+                if (m_client.Available == 0)
+                {
+                    Thread.Sleep(10);
+                    continue;
+                }
+                total += m_client.GetStream().Read(buffer, 0, buffer.Length);
+                quiet.Restart();
+            }
+            return total;
+        }
+
+        public void Dispose()
+        {
+            m_client.Close();
+        }
+    }
+
     internal static class Ui
     {
         // Runs body on an STA thread; while a modal dialog is open, each 100 ms it goes to onDialog.

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -235,9 +234,9 @@ namespace SensorBaseControl.Tests
             {
             }
 
-            public override object GetObject(string name, CultureInfo culture)
+            public override object GetObject(string name)
             {
-                object resource = base.GetObject(name, culture);
+                object resource = base.GetObject(name);
                 if (resource is Image) ((Image)resource).Tag = name;
                 return resource;
             }

@@ -67,7 +67,7 @@ namespace DF.Trigno
     {
         private const double FrameRate = 148.148148148;   // frames per second and slot
 
-        public static string Home
+        internal static string Home
         {
             get { return Environment.GetEnvironmentVariable("TRIGNO_HOME") ?? AppDomain.CurrentDomain.BaseDirectory; }
         }

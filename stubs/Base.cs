@@ -10,9 +10,7 @@ namespace Base
 {
     public enum EMessageSeverity
     {
-        Information,
-        Warning,
-        Error
+        Information
     }
 
     public class Sysout

@@ -7,8 +7,7 @@ namespace MathNet.SignalProcessing.Filter
 {
     public enum ImpulseResponse
     {
-        Finite,
-        Infinite
+        Finite
     }
 
     public class OnlineFilter
@@ -20,16 +19,10 @@ namespace MathNet.SignalProcessing.Filter
             m_filter = filter;
         }
 
-        // Finite: windowed-sinc FIR (Blackman) of the given order, i.e. order + 1 taps.
-        // Infinite: Butterworth IIR of the given order.
+        // windowed-sinc FIR (Blackman) of the given order, i.e. order + 1 taps
         public static OnlineFilter CreateLowpass(ImpulseResponse mode, double sampleRate, double cutoffRate, int order)
         {
-            double f = cutoffRate / sampleRate;
-            if (mode == ImpulseResponse.Finite)
-            {
-                return new OnlineFilter(new FirFilter(DesignFilter.FirWinLp(order + 1, f)));
-            }
-            return new OnlineFilter(new NWaves.Filters.Butterworth.LowPassFilter(f, order));
+            return new OnlineFilter(new FirFilter(DesignFilter.FirWinLp(order + 1, cutoffRate / sampleRate)));
         }
     }
 }

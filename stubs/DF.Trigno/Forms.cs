@@ -114,6 +114,18 @@ namespace DF.Trigno
                     ShowSensor(slot);
                 }
             }
+
+            // and keep showing them: a sensor may also be paired through the SDK
+            Timer refresh = new Timer { Interval = 500 };
+            refresh.Tick += (sender, e) =>
+            {
+                foreach (Control label in Controls)
+                {
+                    if (label is Label) ShowSensor(int.Parse(label.Name.Substring("labelSensor".Length)) - 1);
+                }
+            };
+            Disposed += (sender, e) => refresh.Dispose();
+            refresh.Start();
         }
 
         private void ShowSensor(int slot)

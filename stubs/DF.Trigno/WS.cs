@@ -106,10 +106,7 @@ namespace DF.Trigno
             XElement hardware = LoadHardware();
             BaseCommsInstances = hardware.Elements("Base").Select(b => new BaseComms(b)).ToArray();
             sensorInfo = BaseCommsInstances.Select(b => Enumerable.Range(0, 16).Select(i => new SensorInfo()).ToArray()).ToArray();
-            foreach (XElement sensor in hardware.Descendants().Where(e => e.Name == "Sensor" || e.Name == "Pair"))
-            {
-                m_counts[(uint)sensor.Attribute("Serial")] = ((string)sensor.Attribute("Counts")).Split(' ').Select(short.Parse).ToArray();
-            }
+            TakeCounts(hardware);
 
             for (int b = 0; b < BaseCount; b++)
             {
@@ -150,6 +147,16 @@ namespace DF.Trigno
         internal static XElement LoadHardware()
         {
             return File.Exists(HardwareFile) ? XDocument.Load(HardwareFile).Root : new XElement("TrignoBase");
+        }
+
+        // the raw counts of the sensors in the hardware file not yet known
+        private void TakeCounts(XElement hardware)
+        {
+            foreach (XElement sensor in hardware.Descendants().Where(e => e.Name == "Sensor" || e.Name == "Pair"))
+            {
+                uint serial = (uint)sensor.Attribute("Serial");
+                if (!m_counts.ContainsKey(serial)) m_counts[serial] = ((string)sensor.Attribute("Counts")).Split(' ').Select(short.Parse).ToArray();
+            }
         }
 
         private static byte[] HexBytes(string text)
@@ -227,6 +234,7 @@ namespace DF.Trigno
                     offsets[c][s] = WSSettings.GetSensorOffset(s, si.Type, c, b);
                 }
             }
+            if (!m_counts.ContainsKey(si.Serial)) TakeCounts(LoadHardware());   // a sensor paired while the program runs
             if (b == 0)
             {
                 sensors[s].sensorID = si.Serial;

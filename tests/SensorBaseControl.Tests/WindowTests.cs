@@ -59,6 +59,11 @@ namespace SensorBaseControl.Tests
                     using (SdkClient client = new SdkClient(home.Settings.CommandPort))
                     {
                         Assert.Equal("Delsys Trigno System Digital Protocol Version 2.6.9 ", client.Greeting);
+                        // a sensor paired through the SDK shows in its slot
+                        client.Send("SENSOR 3 PAIR");
+                        Assert.Equal("SENSOR 3 PAIR COMPLETE", client.Read());
+                        Ui.Pump(1000);
+                        Assert.Contains("SID-1500", Ui.Find<Label>(window, "labelSensor3").Text);
                     }
                     window.Close();
                 });
@@ -160,6 +165,10 @@ namespace SensorBaseControl.Tests
                     Assert.Equal(configure.Left + 453, configure2.Left);
                     Assert.Equal(443 - 2 * 81, Ui.Find<Button>(window, "CloseButton").Top);
                     Assert.Equal(configure.Top, configure2.Top);
+                    foreach (string name in new[] { "buttonReconnect", "pictureBoxSdkTrigger", "pictureBoxSdkStreaming" })
+                    {
+                        Assert.True(Ui.Find<Control>(window, name).Bottom <= window.ClientSize.Height, name + " lies outside the window");
+                    }
                     Assert.Contains("(empty)", Ui.Find<Label>(window, "labelSensor24").Text);
                     configure2.PerformClick();
                     window.Close();
@@ -195,6 +204,8 @@ namespace SensorBaseControl.Tests
                     hardware.Save(home.HardwareFile);
                     pair.PerformClick();
                     Assert.Contains("SID-1500", Ui.Find<Label>(window, "labelSensor3").Text);
+                    Ui.Find<Button>(window, "StartButton").PerformClick();
+                    Assert.Equal(-64, ReadFrames(Ui.Field<WS>(window, "ws"))[2].Last().Counts[0]);
                     window.Close();
                 }, dialog =>
                 {
@@ -203,6 +214,7 @@ namespace SensorBaseControl.Tests
 
                 XElement written = XElement.Load(home.HardwareFile).Element("Base").Elements("Sensor").Single(s => (int)s.Attribute("Slot") == 3);
                 Assert.Equal(1500, (int)written.Attribute("Serial"));
+                Assert.Equal("-64 15887 0 0", (string)written.Attribute("Counts"));
                 Assert.NotNull(new SmartCache().Find(1500));
                 Ui.Run(() =>
                 {

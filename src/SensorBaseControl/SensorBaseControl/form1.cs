@@ -103,6 +103,9 @@ namespace SensorBaseControl
             CloseButton.Top -= delta;
             labelRunning.Top -= delta;
             ConfigureButton.Top -= delta;
+            buttonReconnect.Top -= delta;
+            pictureBoxSdkTrigger.Top -= delta;
+            pictureBoxSdkStreaming.Top -= delta;
             if (MainControl.BaseCount == 2)
             {
                 configureButton2.Top -= delta;

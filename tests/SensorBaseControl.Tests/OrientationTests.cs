@@ -25,6 +25,11 @@ namespace SensorBaseControl.Tests
                 using (SdkClient client = new SdkClient(home.Settings.CommandPort))
                 {
                     Assert.Equal("NO", client.Send("ORIENTATION FILTER?"));
+                    // before any run with the filter there is nothing to zero or reset
+                    Assert.Equal("ZERO", client.Send("ORIENTATION FILTER ZERO"));
+                    Assert.Equal("RESET", client.Send("ORIENTATION FILTER RESET"));
+                    Assert.Equal("INVALID COMMAND", client.Send("ORIENTATION FILTER"));
+                    Assert.Equal("INVALID COMMAND", client.Send("ORIENTATION PATH"));
                     Assert.Equal("ON", client.Send("ORIENTATION FILTER ON"));
                     Assert.Equal("YES", client.Send("ORIENTATION FILTER?"));
                     Assert.Equal("OFF", client.Send("ORIENTATION FILTER OFF"));
@@ -54,7 +59,12 @@ namespace SensorBaseControl.Tests
                 using (SdkClient client = new SdkClient(home.Settings.CommandPort))
                 using (DataPort aux = new DataPort(home.Settings.ImuAuxDataPort))
                 {
+                    // switched on while a run without it streams: it takes effect at the next START
+                    Assert.Equal("OK", client.Send("START"));
                     Assert.Equal("ON", client.Send("ORIENTATION FILTER ON"));
+                    Thread.Sleep(300);
+                    Assert.Equal("OK", client.Send("STOP"));
+                    aux.Drain();
                     Assert.Equal("OK", client.Send("START"));
                     Thread.Sleep(600);
                     float[] row = aux.Latest(80);

@@ -117,6 +117,11 @@ namespace SensorBaseControl.Tests
                 Assert.Equal(Err, client.Send("SENSOR 1 CHANNEL 1"));
                 Assert.Equal(Err, client.Send("SENSOR 1 CHANNEL 1 RANGE?"));
                 Assert.Equal(Err, client.Send("SENSOR 1 COLOR?"));
+                // a missing or non-numeric word is answered, not thrown on the connection's thread
+                Assert.Equal(Nak, client.Send("SENSOR 1"));
+                Assert.Equal(Nak, client.Send("SENSOR x TYPE?"));
+                Assert.Equal("INVALID MODE (MUST BE MODE 1-4)", client.Send("SENSOR 2 SETMODE"));
+                Assert.Equal("INVALID CHANNEL NUMBER", client.Send("SENSOR 1 CHANNEL x GAIN?"));
             });
         }
 

@@ -578,7 +578,12 @@ namespace SensorBaseControl
             if (message.StartsWith("SENSOR"))
             {
                 string[] words = message.Split(' ');
-                int i = int.Parse(words[1]) - 1;
+                int i;
+                if ((words.Length < 3) || !int.TryParse(words[1], out i))
+                {
+                    return COMMAND_NAK;
+                }
+                i -= 1;
                 char c;
 
                 if (i < 0 || i > 15)
@@ -674,7 +679,11 @@ namespace SensorBaseControl
                     case "SETMODE":
                         int type, mode;
                         type = m_ws.sensorInfo[0][i].Type;
-                        mode = int.Parse(words[3]) - 1;
+                        if ((words.Length < 4) || !int.TryParse(words[3], out mode))
+                        {
+                            return "INVALID MODE (MUST BE MODE 1-4)";
+                        }
+                        mode -= 1;
                         string modeString = "";
                         if (mode > 1)
                         {
@@ -817,7 +826,12 @@ namespace SensorBaseControl
                     #region CHANNEL GAIN? and UNITS? Command
 
                     case "CHANNEL":
-                        int chan = int.Parse(words[3]) - 1;
+                        int chan;
+                        if ((words.Length < 4) || !int.TryParse(words[3], out chan))
+                        {
+                            return "INVALID CHANNEL NUMBER";
+                        }
+                        chan -= 1;
                         if ((chan > 1) && ((m_ws.sensorInfo[0][i].Type == 12) ||
                                             (m_ws.sensorInfo[0][i].Type == 13)))
                         {
@@ -1215,7 +1229,7 @@ namespace SensorBaseControl
 
                 string[] words_IMUPU = message.Split(' ');
 
-                if (words_IMUPU.Length > 4)
+                if ((words_IMUPU.Length > 4) || (words_IMUPU.Length < 3))
                 {
                     return COMMAND_NAK;
                 }
@@ -1232,14 +1246,14 @@ namespace SensorBaseControl
                             return "OFF";
                         case "ZERO":
 
-                            foreach (CoordinateConversion ccvtr in mCoordinateSys) ccvtr.Zero();
+                            foreach (CoordinateConversion ccvtr in mCoordinateSys) ccvtr?.Zero();
 
                             return "ZERO";
                         case "RESET":
 
-                            foreach (CoordinateConversion ccvtr in mCoordinateSys) ccvtr.Reset();
+                            foreach (CoordinateConversion ccvtr in mCoordinateSys) ccvtr?.Reset();
 
-                            foreach (ImFilterBase imft in mOrientationFilters) imft.Reset();
+                            foreach (ImFilterBase imft in mOrientationFilters) imft?.Reset();
 
                             return "RESET";
                         case "VERSION?":
@@ -1289,7 +1303,7 @@ namespace SensorBaseControl
 
                 string[] words_IMUPU = message.Split(' ');
 
-                if (words_IMUPU.Length < 2)
+                if (words_IMUPU.Length < 3)
                 {
                     return COMMAND_NAK;
                 }
@@ -1573,7 +1587,9 @@ namespace SensorBaseControl
             m_ws.trigger[0].startFlag = false;
 #endregion
 #region ORIENTATION FILTER CODE
-            if (WSSettingsManager.Get().Settings[0].OrientationEnabled)
+            // the filters are made for this run; a change of the setting takes effect at the next START
+            bool orientationEnabled = WSSettingsManager.Get().Settings[0].OrientationEnabled;
+            if (orientationEnabled)
             {
                 WSSettings ws_1 = WSSettingsManager.Get().Settings[0];
 
@@ -1691,7 +1707,7 @@ namespace SensorBaseControl
 
 #region ORIENTATION FILTER
 
-                    if (WSSettingsManager.Get().Settings[0].OrientationEnabled)
+                    if (orientationEnabled)
                     {
                         WSSettings ws_2 = WSSettingsManager.Get().Settings[0];
 
@@ -1888,12 +1904,12 @@ namespace SensorBaseControl
                         }
                     }
 
-                    byte[] IMUQuatBytesFilt = new byte[((WSSettingsManager.Get().Settings[0].OrientationEnabled) ? countBytesImuQuatFilt : countBytesImu) * 4];
+                    byte[] IMUQuatBytesFilt = new byte[((orientationEnabled) ? countBytesImuQuatFilt : countBytesImu) * 4];
 
 
                     posImu = 0;
 
-                    if (WSSettingsManager.Get().Settings[0].OrientationEnabled)
+                    if (orientationEnabled)
                     {
                         for (int i = 0; i < Output[0].Count; ++i)
                         {

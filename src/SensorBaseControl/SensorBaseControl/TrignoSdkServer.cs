@@ -856,7 +856,7 @@ namespace SensorBaseControl
                                 #region CHANNEL GAIN? Command
 
                                 case "GAIN?":
-                                    return WSSettings.GetSensorGain(i, (int)m_ws.sensorInfo[0][i].Type, chan, 0).ToString();
+                                    return WSSettings.GetSensorGain(i, m_ws.sensorInfo[0][i].Type, chan, 0).ToString();
 
                                 #endregion
 
@@ -1148,7 +1148,7 @@ namespace SensorBaseControl
             * */
             if (message.StartsWith("QUIT"))
             {
-                if (config.RunStatus == 0 || config.RunStatus == SdkConfigParams.Status.CONNECTED)
+                if (config.RunStatus == SdkConfigParams.Status.DISCONNECTED || config.RunStatus == SdkConfigParams.Status.CONNECTED)
                 {
                     response = COMMAND_ERR;
                 }
@@ -1525,15 +1525,15 @@ namespace SensorBaseControl
                 m_ws.FlashModified = true;
 
                 WSSettings ws = WSSettingsManager.Get().Settings[0];
-                ws.HFChannelGain[s - 1] = WSSettings.GetSensorGain(s - 1, (int)si.Type, 0, 0);
-                ws.LFChannel1Gain[s - 1] = WSSettings.GetSensorGain(s - 1, (int)si.Type, 1, 0);
-                ws.LFChannel2Gain[s - 1] = WSSettings.GetSensorGain(s - 1, (int)si.Type, 2, 0);
-                ws.LFChannel3Gain[s - 1] = WSSettings.GetSensorGain(s - 1, (int)si.Type, 3, 0);
+                ws.HFChannelGain[s - 1] = WSSettings.GetSensorGain(s - 1, si.Type, 0, 0);
+                ws.LFChannel1Gain[s - 1] = WSSettings.GetSensorGain(s - 1, si.Type, 1, 0);
+                ws.LFChannel2Gain[s - 1] = WSSettings.GetSensorGain(s - 1, si.Type, 2, 0);
+                ws.LFChannel3Gain[s - 1] = WSSettings.GetSensorGain(s - 1, si.Type, 3, 0);
 
-                ws.HFChannelOffsets[s - 1] = WSSettings.GetSensorOffset(s - 1, (int)si.Type, 0, 0);
-                ws.LFChannel1Offsets[s - 1] = WSSettings.GetSensorOffset(s - 1, (int)si.Type, 1, 0);
-                ws.LFChannel2Offsets[s - 1] = WSSettings.GetSensorOffset(s - 1, (int)si.Type, 2, 0);
-                ws.LFChannel3Offsets[s - 1] = WSSettings.GetSensorOffset(s - 1, (int)si.Type, 3, 0);
+                ws.HFChannelOffsets[s - 1] = WSSettings.GetSensorOffset(s - 1, si.Type, 0, 0);
+                ws.LFChannel1Offsets[s - 1] = WSSettings.GetSensorOffset(s - 1, si.Type, 1, 0);
+                ws.LFChannel2Offsets[s - 1] = WSSettings.GetSensorOffset(s - 1, si.Type, 2, 0);
+                ws.LFChannel3Offsets[s - 1] = WSSettings.GetSensorOffset(s - 1, si.Type, 3, 0);
 
 
                 WSSettingsManager.Get().SaveSettings(true, 0); //We need this to work for per base files cause of windows permissions, so we're setting it to 0. 
@@ -1562,8 +1562,7 @@ namespace SensorBaseControl
             {
                 chanEnable[i] = true;
             }
-            WS ws = m_ws;
-            lock (ws)
+            lock (m_ws)
             {
                 m_ws.ConfigNoSensorCheck(16, chanEnable, config.triggerStartIn, config.triggerStopIn);
                 m_ws.Start();
@@ -1721,15 +1720,15 @@ namespace SensorBaseControl
                                 //Divide by sensitivity for acc and gyro, microtesla sensitivity for mag
                                 //Magnetometer samples arrive at half the rate
 
-                                mOrientationFilters[i].UpdateImFilter((double)((RawDataImu[10 * i + 4][j]) / ws_2.ImChannel4Gain[i]), //gyroX
-                                    (double)((RawDataImu[10 * i + 5][j]) / ws_2.ImChannel5Gain[i]),   //gyroY
-                                    (double)((RawDataImu[10 * i + 6][j]) / ws_2.ImChannel6Gain[i]),   //gyroZ
-                                    (double)((RawDataImu[10 * i + 1][j]) / ws_2.ImChannel1Gain[i]),   //accX
-                                    (double)((RawDataImu[10 * i + 2][j]) / ws_2.ImChannel2Gain[i]),   //accY
-                                    (double)((RawDataImu[10 * i + 3][j]) / ws_2.ImChannel3Gain[i]),   //accZ
-                                    (double)((RawDataImu[10 * i + 7][j / 2]) / ws_2.ImChannel7Gain[i]),   //magX
-                                    (double)((RawDataImu[10 * i + 8][j / 2]) / ws_2.ImChannel8Gain[i]),   //magY
-                                    (double)((RawDataImu[10 * i + 9][j / 2]) / ws_2.ImChannel9Gain[i])); //magZ
+                                mOrientationFilters[i].UpdateImFilter(RawDataImu[10 * i + 4][j] / ws_2.ImChannel4Gain[i], //gyroX
+                                    RawDataImu[10 * i + 5][j] / ws_2.ImChannel5Gain[i],   //gyroY
+                                    RawDataImu[10 * i + 6][j] / ws_2.ImChannel6Gain[i],   //gyroZ
+                                    RawDataImu[10 * i + 1][j] / ws_2.ImChannel1Gain[i],   //accX
+                                    RawDataImu[10 * i + 2][j] / ws_2.ImChannel2Gain[i],   //accY
+                                    RawDataImu[10 * i + 3][j] / ws_2.ImChannel3Gain[i],   //accZ
+                                    RawDataImu[10 * i + 7][j / 2] / ws_2.ImChannel7Gain[i],   //magX
+                                    RawDataImu[10 * i + 8][j / 2] / ws_2.ImChannel8Gain[i],   //magY
+                                    RawDataImu[10 * i + 9][j / 2] / ws_2.ImChannel9Gain[i]); //magZ
 
                                 //Implementation of the rolling average on the quaternions
                                 double x, y, z, q;
@@ -2115,8 +2114,7 @@ namespace SensorBaseControl
             Trace.WriteLine("Leaving data collection thread...");
 
             //Once disconnect is sent, the base is stopped
-            ws = m_ws;
-            lock (ws)
+            lock (m_ws)
             {
                 m_ws.StopBase();
                 m_ws.StartMonitorMode();
